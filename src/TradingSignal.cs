@@ -1,0 +1,12 @@
+namespace BingXTrader
+{
+    /// <summary>
+    /// Trading signals for buy/sell actions
+    /// </summary>
+    public enum TradingSignal
+    {
+        None,
+        Buy,
+        Sell
+    }
+}
