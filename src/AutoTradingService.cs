@@ -333,7 +333,7 @@ namespace BingXTrader
                 LogMessage($"📈 Сигнал Supertrend для {pairSettings.Symbol}: {currentTrend}");
 
                 // ПРОВЕРЯЕМ СИГНАЛ И ЗАПУСКАЕМ МАРТИНГЕЙЛ
-                if (currentTrend != TradingSignal.Hold)
+                if (currentTrend != TradingSignal.None)
                 {
                     if (!CheckSecurityBlock($"Запуск мартингейла для {pairSettings.Symbol}"))
                         return;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BingXTrader
+{
+    public partial class App : Application
+    {
+    }
+}
