@@ -29,7 +29,7 @@ namespace BingXTrader
         private string _apiKey;
         private string _apiSecret;
         private readonly HttpClient _httpClient;
-        private const string baseUrl = "https://open-api.bingx.com";
+        private readonly string baseUrl = (Environment.GetEnvironmentVariable("BINGX_API_URL") ?? "https://open-api.bingx.com").TrimEnd('/');
 
         public delegate void LogMessageDelegate(string message);
         public delegate void PositionClosedDelegate(string symbol);
