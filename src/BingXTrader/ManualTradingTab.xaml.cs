@@ -16,6 +16,7 @@ namespace BingXTrader
         private decimal _currentBalance;
         private string _selectedSymbol = "";
         private decimal _currentPrice;
+        private bool _isSecurityBlocked = false;
 
         public ManualTradingTab(BingXClient client)
         {
@@ -27,6 +28,44 @@ namespace BingXTrader
             InitializeInterface();
 
             LogMessage("🎯 Ручная торговля инициализирована и готова к работе");
+        }
+
+        /// <summary>
+        /// Блокировка ручной торговли системой безопасности
+        /// </summary>
+        public void SetSecurityBlocked(bool isBlocked)
+        {
+            _isSecurityBlocked = isBlocked;
+
+            if (isBlocked)
+            {
+                _dataUpdateTimer?.Stop();
+                LogMessage("🚨 РУЧНАЯ ТОРГОВЛЯ PRO ЗАБЛОКИРОВАНА СИСТЕМОЙ БЕЗОПАСНОСТИ");
+            }
+            else
+            {
+                _dataUpdateTimer?.Start();
+                LogMessage("🔓 Блокировка системы безопасности снята для ручной торговли PRO");
+            }
+
+            Dispatcher.Invoke(() =>
+            {
+                foreach (var button in new[] { BuyButton, SellButton, CloseSelectedPositionButton, CloseAllPositionsButton, CancelSelectedOrderButton, CancelAllOrdersButton })
+                {
+                    button.IsEnabled = !isBlocked;
+                }
+            });
+        }
+
+        private bool CheckSecurityBlock(string operationName)
+        {
+            if (_isSecurityBlocked)
+            {
+                LogMessage($"🚨 Операция '{operationName}' заблокирована системой безопасности");
+                return false;
+            }
+
+            return true;
         }
 
         private void InitializeTimer()
@@ -209,6 +248,9 @@ namespace BingXTrader
 
         private async Task ExecuteTradeOrder(string side)
         {
+            if (!CheckSecurityBlock($"{side} ордер"))
+                return;
+
             if (string.IsNullOrEmpty(_selectedSymbol))
             {
                 ShowError("Выберите торговую пару");
@@ -376,6 +418,9 @@ namespace BingXTrader
 
         private async Task ClosePosition(Position position)
         {
+            if (!CheckSecurityBlock("Закрытие позиции"))
+                return;
+
             try
             {
                 LogMessage($"🔄 Закрытие позиции {position.Symbol} {position.PositionSide}...");
@@ -439,6 +484,9 @@ namespace BingXTrader
 
         private async Task CancelOrder(Order order)
         {
+            if (!CheckSecurityBlock("Отмена ордера"))
+                return;
+
             try
             {
                 LogMessage($"🔄 Отмена ордера {order.OrderId} для {order.Symbol}...");
