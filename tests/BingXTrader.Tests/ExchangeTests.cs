@@ -5,17 +5,14 @@ using Xunit;
 // Каждый тест - свой экземпляр заглушки биржи (stubs/BingXExchange) на 127.0.0.1; BINGX_API_URL указывает на него
 public class ExchangeTests : IAsyncLifetime
 {
-    private const string ApiKey = "test-key", ApiSecret = "test-secret";
     private WebApplication _exchange;
     private BingXClient _client;
 
     public async Task InitializeAsync()
     {
-        _exchange = BingXExchange.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--ApiKey", ApiKey, "--ApiSecret", ApiSecret,
-            "--Balance", "1000", "--Logging:LogLevel:Default", "Warning" });
-        await _exchange.StartAsync();
+        _exchange = await StandIn.StartAsync();
         Environment.SetEnvironmentVariable("BINGX_API_URL", _exchange.Urls.First());
-        _client = new BingXClient(ApiKey, ApiSecret);
+        _client = new BingXClient(StandIn.ApiKey, StandIn.ApiSecret);
     }
 
     public async Task DisposeAsync() => await _exchange.DisposeAsync();
@@ -109,7 +106,7 @@ public class ExchangeTests : IAsyncLifetime
     [Fact]
     public async Task WrongApiSecret_GivesErrorResult()
     {
-        var client = new BingXClient(ApiKey, "wrong-secret");
+        var client = new BingXClient(StandIn.ApiKey, "wrong-secret");
 
         Assert.StartsWith("Ошибка", client.FormatOrderResult(await client.PlaceMarketOrderAsync("BTC-USDT", "BUY", 100m)));
     }
