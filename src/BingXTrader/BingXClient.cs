@@ -1531,7 +1531,7 @@ namespace BingXTrader
                 else
                 {
                     // Иначе возвращаем сообщение об ошибке
-                    string error = json["msg"]?.ToString() ?? "Unknown error";
+                    string error = json["msg"]?.ToString() ?? json["error"]?.ToString() ?? "Unknown error";
                     return $"Ошибка: {error}";
                 }
             }

@@ -108,6 +108,6 @@ public class ExchangeTests : IAsyncLifetime
     {
         var client = new BingXClient(StandIn.ApiKey, "wrong-secret");
 
-        Assert.StartsWith("Ошибка", client.FormatOrderResult(await client.PlaceMarketOrderAsync("BTC-USDT", "BUY", 100m)));
+        Assert.Equal("Ошибка: Signature verification failed", client.FormatOrderResult(await client.PlaceMarketOrderAsync("BTC-USDT", "BUY", 100m)));
     }
 }
