@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -344,7 +345,10 @@ namespace BingXTrader
                         throw new Exception("Цена актива не получена.");
                     }
 
-                    decimal quantity = Math.Round(usdtAmount / currentPrice, 6);
+                    // Количество округляется до точности пары (по умолчанию 6 знаков)
+                    var symbolsInfo = await GetSymbolsInfoAsync();
+                    int quantityPrecision = symbolsInfo.TryGetValue(symbol, out var symbolInfo) ? symbolInfo.QuantityPrecision : 6;
+                    decimal quantity = Math.Round(usdtAmount / currentPrice, quantityPrecision);
                     if (quantity <= 0)
                     {
                         throw new Exception("Количество ордера получилось нулевым.");
@@ -387,7 +391,7 @@ namespace BingXTrader
                             await Task.Delay(retryDelayMs);
                             continue;
                         }
-                        return $"{{\"error\": \"{error}\", \"success\": false}}";
+                        return $"{{\"error\": {JsonConvert.ToString(error)}, \"success\": false}}";
                     }
 
                     return responseContent;
@@ -706,7 +710,7 @@ namespace BingXTrader
                 {
                     string error = json["msg"]?.ToString() ?? "Unknown error";
                     LogMessage($"❌ Ошибка получения ордеров для {symbol}: {error}");
-                    return orders;
+                    throw new Exception($"API Error: {error}");
                 }
                 
                 var data = json["data"] as JObject;
@@ -776,7 +780,7 @@ namespace BingXTrader
             catch (Exception ex)
             {
                 LogMessage($"❌ Ошибка при получении ордеров для {symbol}: {ex.Message}");
-                return new List<Order>();
+                throw;
             }
         }
         
@@ -1142,7 +1146,7 @@ namespace BingXTrader
                             continue;
                         }
                         LogMessage($"❌ Финальная ошибка отмены ордера {orderId}: Код {code}, {message}");
-                        return $"{{\"error\": \"{message}\", \"success\": false, \"code\": \"{code}\"}}";
+                        return $"{{\"error\": {JsonConvert.ToString(message)}, \"success\": false, \"code\": \"{code}\"}}";
                     }
                     else
                     {
@@ -1203,7 +1207,7 @@ namespace BingXTrader
             catch (Exception ex)
             {
                 LogMessage($"❌ Ошибка получения SL/TP ордеров для {symbol} {positionSide}: {ex.Message}");
-                return new List<Order>();
+                throw;
             }
         }
 
@@ -1267,7 +1271,7 @@ namespace BingXTrader
                         }
                         
                         LogMessage($"❌ Финальная ошибка массовой отмены ордеров: {error}");
-                        return $"{{\"error\": \"{error}\", \"success\": false}}";
+                        return $"{{\"error\": {JsonConvert.ToString(error)}, \"success\": false}}";
                     }
                     else
                     {
@@ -1682,7 +1686,7 @@ namespace BingXTrader
                         }
                         
                         LogMessage($"Ошибка размещения ордера: {error}");
-                        return $"{{\"error\": \"{error}\", \"success\": false}}";
+                        return $"{{\"error\": {JsonConvert.ToString(error)}, \"success\": false}}";
                     }
                     
                     LogMessage($"Ордер успешно размещен для {symbol}, сторона: {side}, " +
@@ -1919,7 +1923,7 @@ namespace BingXTrader
                         if (entryPrice == 0)
                         {
                             Console.WriteLine($"⚠️ Цена входа = 0, пробуем получить через историю ордеров для {symbol}");
-                            entryPrice = await GetPositionEntryPriceFromOrders(symbol, positionSide);
+                            entryPrice = await GetPositionEntryPriceFromOrders(symbol, positionSide, Math.Abs(quantity));
                         }
                         
                         // Проверяем на наличие SL и TP
@@ -1979,7 +1983,7 @@ namespace BingXTrader
         }
         
         // Метод для получения цены входа из истории ордеров
-        private async Task<decimal> GetPositionEntryPriceFromOrders(string symbol, string positionSide)
+        private async Task<decimal> GetPositionEntryPriceFromOrders(string symbol, string positionSide, decimal positionQuantity)
         {
             try
             {
@@ -2012,7 +2016,7 @@ namespace BingXTrader
                 decimal totalPrice = 0;
                 decimal totalQty = 0;
                 
-                // Перебираем ордера в обратном порядке
+                // Перебираем ордера в обратном порядке (от новых к старым), пока не наберем объем позиции
                 foreach (var order in orders.Reverse())
                 {
                     try
@@ -2021,11 +2025,11 @@ namespace BingXTrader
                         string orderStatus = order["status"]?.ToString() ?? "";
                         string orderSide = order["side"]?.ToString() ?? "";
                         
-                        // Проверяем, соответствует ли ордер нашей позиции и исполнен ли он
-                        if (orderPositionSide == positionSide && orderStatus == "FILLED")
+                        // Проверяем, соответствует ли ордер нашей позиции, открывает ли ее и исполнен ли он
+                        if (orderPositionSide == positionSide && orderStatus == "FILLED" && orderSide == (positionSide == "LONG" ? "BUY" : "SELL"))
                         {
                             decimal price = order["avgPrice"]?.Value<decimal>() ?? order["price"]?.Value<decimal>() ?? 0;
-                            decimal qty = order["executedQty"]?.Value<decimal>() ?? 0;
+                            decimal qty = Math.Min(order["executedQty"]?.Value<decimal>() ?? 0, positionQuantity - totalQty);
                             
                             if (price > 0 && qty > 0)
                             {
@@ -2099,7 +2103,7 @@ namespace BingXTrader
                             // Если цена входа = 0, пытаемся получить ее через историю ордеров
                             if (entryPrice == 0)
                             {
-                                entryPrice = await GetPositionEntryPriceFromOrders(symbol, positionSide);
+                                entryPrice = await GetPositionEntryPriceFromOrders(symbol, positionSide, Math.Abs(quantity));
                             }
                             
                             return new Position
@@ -2123,7 +2127,7 @@ namespace BingXTrader
             catch (Exception ex)
             {
                 Console.WriteLine($"❌ Ошибка при получении деталей позиции: {ex.Message}");
-                return null;
+                throw;
             }
         }
 

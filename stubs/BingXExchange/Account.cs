@@ -131,6 +131,8 @@ public class Account
             return Error(80014, "side or positionSide is invalid");
         if (!decimal.TryParse(p.GetValueOrDefault("quantity"), NumberStyles.Number, CultureInfo.InvariantCulture, out order.Quantity) || order.Quantity <= 0)
             return Error(80014, "quantity is invalid");
+        if (decimal.Round(order.Quantity, spec.QuantityPrecision) != order.Quantity)
+            return Error(80014, $"quantity precision is greater than {spec.QuantityPrecision}");
 
         var price = _market.PriceAt(spec, now);
         if (order.Type == "MARKET")

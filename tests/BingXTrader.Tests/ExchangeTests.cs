@@ -33,13 +33,14 @@ public class ExchangeTests : IAsyncLifetime
     [Fact]
     public async Task MarketBuyAndSell_OpenLongAndShortPositions()
     {
-        var price = await _client.GetLastPriceAsync("BTC-USDT");
-        Assert.Equal("Успешно", _client.FormatOrderResult(await _client.PlaceMarketOrderAsync("BTC-USDT", "BUY", 100m)));
-        Assert.Equal("Успешно", _client.FormatOrderResult(await _client.PlaceMarketOrderAsync("BTC-USDT", "SELL", 50m)));
+        // У DOGE-USDT количество в целых монетах: биржа отклоняет более точное
+        var price = await _client.GetLastPriceAsync("DOGE-USDT");
+        Assert.Equal("Успешно", _client.FormatOrderResult(await _client.PlaceMarketOrderAsync("DOGE-USDT", "BUY", 100m)));
+        Assert.Equal("Успешно", _client.FormatOrderResult(await _client.PlaceMarketOrderAsync("DOGE-USDT", "SELL", 50m)));
 
         var positions = await _client.GetOpenPositionsAsync();
-        var longPosition = Assert.Single(positions, p => p.Symbol == "BTC-USDT" && p.PositionSide == "LONG");
-        var shortPosition = Assert.Single(positions, p => p.Symbol == "BTC-USDT" && p.PositionSide == "SHORT");
+        var longPosition = Assert.Single(positions, p => p.Symbol == "DOGE-USDT" && p.PositionSide == "LONG");
+        var shortPosition = Assert.Single(positions, p => p.Symbol == "DOGE-USDT" && p.PositionSide == "SHORT");
         Assert.InRange(longPosition.EntryPrice, price * 0.99m, price * 1.01m);
         Assert.InRange(longPosition.Quantity * longPosition.EntryPrice, 99m, 101m);
         Assert.InRange(shortPosition.Quantity * shortPosition.EntryPrice, 49.5m, 50.5m);
@@ -109,5 +110,8 @@ public class ExchangeTests : IAsyncLifetime
         var client = new BingXClient(StandIn.ApiKey, "wrong-secret");
 
         Assert.Equal("Ошибка: Signature verification failed", client.FormatOrderResult(await client.PlaceMarketOrderAsync("BTC-USDT", "BUY", 100m)));
+        // Ордера не получены: отмена и обновление SL/TP не выдают это за успех
+        Assert.Contains("\"success\": false", await client.CancelAllOrdersBySymbolAsync("ETH-USDT"));
+        Assert.Contains("\"success\": false", await client.UpdateStopLossTakeProfitAsync("ETH-USDT", "LONG", 3000m, 3m, 3m));
     }
 }
