@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 
@@ -13,6 +15,7 @@ namespace BingXTrader
     {
         private const string ConfigFileName = "user_config.json";
         private const string StateFileName = "auth_state.json";
+        private const string ProtectedSecretPrefix = "dpapi:";
         private const int MaxFailedAttempts = 5;
         private static readonly TimeSpan TrialDuration = TimeSpan.FromHours(1);
         private static readonly TimeSpan LockoutDuration = TimeSpan.FromMinutes(15);
@@ -45,7 +48,10 @@ namespace BingXTrader
                 return null;
 
             var json = await File.ReadAllTextAsync(_configFilePath);
-            return JsonSerializer.Deserialize<UserConfig>(json);
+            var config = JsonSerializer.Deserialize<UserConfig>(json);
+            if (config != null)
+                config.ApiSecret = UnprotectSecret(config.ApiSecret);
+            return config;
         }
 
         public async Task SaveConfigAsync(string uid, string apiKey, string apiSecret)
@@ -173,9 +179,24 @@ namespace BingXTrader
 
         private async Task SaveConfigAsync(UserConfig config)
         {
-            var json = JsonSerializer.Serialize(config, new JsonSerializerOptions { WriteIndented = true });
+            var stored = new UserConfig { Uid = config.Uid, ApiKey = config.ApiKey, ApiSecret = ProtectSecret(config.ApiSecret), LastValidationDate = config.LastValidationDate };
+            var json = JsonSerializer.Serialize(stored, new JsonSerializerOptions { WriteIndented = true });
             await File.WriteAllTextAsync(_configFilePath, json);
         }
+
+        // Секрет API хранится в файле зашифрованным DPAPI (Windows): расшифровать его может только этот пользователь.
+        // Файл с открытым секретом (без префикса) читается как есть
+        private static string ProtectSecret(string secret) => OperatingSystem.IsWindows()
+            ? ProtectedSecretPrefix + Convert.ToBase64String(Dpapi(Encoding.UTF8.GetBytes(secret ?? string.Empty), true))
+            : secret;
+
+        private static string UnprotectSecret(string stored) => OperatingSystem.IsWindows() && stored?.StartsWith(ProtectedSecretPrefix) == true
+            ? Encoding.UTF8.GetString(Dpapi(Convert.FromBase64String(stored.Substring(ProtectedSecretPrefix.Length)), false))
+            : stored;
+
+        private static byte[] Dpapi(byte[] data, bool protect) => protect
+            ? ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser)
+            : ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
 
         private AuthState LoadState()
         {

@@ -81,6 +81,8 @@ namespace BingXTrader
             {
                 LogMessage($"❌ Критическая ошибка инициализации проверки целостности: {ex.Message}");
                 OnSecurityViolation?.Invoke("Критическая ошибка инициализации системы защиты DLL");
+                // Вызов из конструктора: подписчиков еще нет, блокировку сообщит StartAsync
+                _settings.IsBlocked = true;
             }
         }
 

@@ -57,8 +57,8 @@ namespace BingXTrader
                 // Инициализируем эталонные данные
                 InitializeReferenceData();
 
-                // Запускаем периодическую проверку каждые 30 секунд
-                _integrityCheckTimer = new System.Threading.Timer(PerformIntegrityCheck, null, TimeSpan.Zero, TimeSpan.FromSeconds(30));
+                // Запускаем периодическую проверку каждые 30 секунд (первая - через 30 секунд, когда вызывающий код уже подписан на события)
+                _integrityCheckTimer = new System.Threading.Timer(PerformIntegrityCheck, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
 
                 LogMessage("✅ Система проверки целостности активирована (проверка каждые 30 сек)");
             }
@@ -66,6 +66,8 @@ namespace BingXTrader
             {
                 LogMessage($"❌ Критическая ошибка инициализации проверки целостности: {ex.Message}");
                 OnIntegrityViolation?.Invoke("Ошибка инициализации", ex.Message);
+                // Подписчиков внутри конструктора еще нет: ошибку получает вызывающий код
+                throw;
             }
         }
         /// <summary>
@@ -286,14 +288,6 @@ namespace BingXTrader
                 GC.WaitForPendingFinalizers();
                 GC.Collect();
 
-                // Удаляем файл с эталонными данными
-                try
-                {
-                    if (File.Exists(_integrityDataFile))
-                        File.Delete(_integrityDataFile);
-                }
-                catch { }
-
                 LogMessage("🔥 Критические данные очищены");
             }
             catch (Exception ex)
@@ -384,6 +378,9 @@ namespace BingXTrader
             {
                 var json = JsonSerializer.Serialize(_referenceData, new JsonSerializerOptions { WriteIndented = true });
                 var encryptedData = EncryptString(json);
+                // Скрытый системный файл не перезаписывается: сначала снимаем атрибуты
+                if (File.Exists(_integrityDataFile))
+                    File.SetAttributes(_integrityDataFile, FileAttributes.Normal);
                 File.WriteAllBytes(_integrityDataFile, encryptedData);
 
                 // Скрываем файл

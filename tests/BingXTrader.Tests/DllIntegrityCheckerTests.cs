@@ -21,6 +21,13 @@ public class DllIntegrityCheckerTests
             File.SetLastWriteTimeUtc(path, original.AddMinutes(-5));
             checker.ForceIntegrityCheck();
             Assert.Contains("Изменение времени модификации", reasons);
+
+            // Следующий запуск сверяет с прежним эталоном, а не принимает измененный файл за новый
+            reasons.Clear();
+            using var nextStart = new DllIntegrityChecker();
+            nextStart.OnIntegrityViolation += (reason, details) => reasons.Add(reason);
+            nextStart.ForceIntegrityCheck();
+            Assert.Contains("Изменение времени модификации", reasons);
         }
         finally
         {
