@@ -697,6 +697,7 @@ namespace BingXTrader
 
                     // Меняем направление позиции для следующего мартингейла
                     tracker.CurrentSide = tracker.CurrentSide == "BUY" ? "SELL" : "BUY";
+                    tracker.InitialPrice = tracker.CurrentStopLossPrice; // Новая позиция открыта по цене триггера (прежний SL)
                     LogMessage($"   - Новое направление: {tracker.CurrentSide}");
 
                     tracker.HasActivePosition = true;
@@ -799,14 +800,12 @@ namespace BingXTrader
                 // Для SELL позиции: TP ниже начальной цены, SL выше
                 if (isLong)
                 {
-                    decimal tpThreshold = tracker.InitialPrice * (1 + pairSettings.TakeProfitPercent / 100);
-                    closedByTakeProfit = currentPrice >= tpThreshold * 0.95m; // 5% допуск
+                    closedByTakeProfit = currentPrice > tracker.InitialPrice;
                     closedByStopLoss = !closedByTakeProfit; // Упрощенный подход
                 }
                 else
                 {
-                    decimal tpThreshold = tracker.InitialPrice * (1 - pairSettings.TakeProfitPercent / 100);
-                    closedByTakeProfit = currentPrice <= tpThreshold * 1.05m; // 5% допуск
+                    closedByTakeProfit = currentPrice < tracker.InitialPrice;
                     closedByStopLoss = !closedByTakeProfit;
                 }
 

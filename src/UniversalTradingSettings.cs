@@ -184,8 +184,8 @@ namespace BingXTrader
             return ExcludedSymbols.Contains(symbol) ||
                    symbol.EndsWith("BUSD") ||
                    symbol.EndsWith("PAX") ||
-                   symbol.Contains("DOWN") ||
-                   symbol.Contains("UP");
+                   symbol.Split('-')[0].EndsWith("DOWN") ||
+                   symbol.Split('-')[0].EndsWith("UP");
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;

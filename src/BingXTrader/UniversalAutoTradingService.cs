@@ -730,7 +730,7 @@ namespace BingXTrader
                                 completedPairs.Add((symbol, completionReason));
                             }
                         }
-                        else if (!hadMartingale && _pairAddedTime.ContainsKey(symbol))
+                        else if (!hasMartingaleNow && !hadMartingale && _pairAddedTime.ContainsKey(symbol))
                         {
                             var timeWithoutActivity = DateTime.UtcNow - _pairAddedTime[symbol];
                             if (timeWithoutActivity.TotalMinutes > 30)
