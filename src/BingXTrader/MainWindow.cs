@@ -744,6 +744,11 @@ namespace BingXTrader
             {
                 LogMessage("📑 Инициализация всех торговых вкладок...");
 
+                // Освобождаем вкладки прежней инициализации (повторная авторизация или попытка)
+                _manualTradingTab?.Dispose();
+                _autoTradingTab?.Dispose();
+                _smartTradingTab?.Dispose();
+
                 // Инициализируем ручную торговлю PRO
                 LogMessage("🎛️ Инициализация ручной торговли PRO...");
                 _manualTradingTab = new ManualTradingTab(_client);
@@ -814,6 +819,7 @@ namespace BingXTrader
             catch (Exception ex)
             {
                 LogMessage($"❌ Ошибка загрузки начальных данных: {ex.Message}");
+                throw;
             }
         }
 

@@ -274,19 +274,23 @@ namespace BingXTrader
                 LogMessage($"   - Сумма: {amount} USDT");
                 LogMessage($"   - Цена: {_currentPrice:F5}");
 
+                // Пара и цена ордера: за время ожидания пользователь может выбрать другую пару
+                string symbol = _selectedSymbol;
+                decimal price = _currentPrice;
+
                 // Размещаем рыночный ордер
-                var orderResult = await _client.PlaceMarketOrderAsync(_selectedSymbol, side, amount);
+                var orderResult = await _client.PlaceMarketOrderAsync(symbol, side, amount);
                 var formattedResult = _client.FormatOrderResult(orderResult);
 
                 if (formattedResult.Contains("Успешно"))
                 {
                     StatusTextBlock.Text = $"✅ {side} ордер выполнен успешно";
                     StatusTextBlock.Foreground = new SolidColorBrush(Colors.Green);
-                    LogMessage($"✅ Ордер {side} успешно выполнен для {_selectedSymbol}");
+                    LogMessage($"✅ Ордер {side} успешно выполнен для {symbol}");
 
                     // Размещаем стоп-лосс и тейк-профит если нужно
                     await Task.Delay(2000);
-                    await SetupRiskManagement(side);
+                    await SetupRiskManagement(side, symbol, price);
                 }
                 else
                 {
@@ -306,7 +310,7 @@ namespace BingXTrader
             }
         }
 
-        private async Task SetupRiskManagement(string side)
+        private async Task SetupRiskManagement(string side, string symbol, decimal price)
         {
             try
             {
@@ -321,16 +325,16 @@ namespace BingXTrader
                         decimal slPrice;
                         if (isLong)
                         {
-                            slPrice = _currentPrice * (1 - slPercent / 100);
+                            slPrice = price * (1 - slPercent / 100);
                         }
                         else
                         {
-                            slPrice = _currentPrice * (1 + slPercent / 100);
+                            slPrice = price * (1 + slPercent / 100);
                         }
 
                         try
                         {
-                            await _client.PlaceStopLossOrderAsync(_selectedSymbol, positionSide, slPrice);
+                            await _client.PlaceStopLossOrderAsync(symbol, positionSide, slPrice);
                             LogMessage($"🛡️ Stop Loss установлен: {slPrice:F5} ({slPercent}%)");
                         }
                         catch (Exception slEx)
@@ -348,16 +352,16 @@ namespace BingXTrader
                         decimal tpPrice;
                         if (isLong)
                         {
-                            tpPrice = _currentPrice * (1 + tpPercent / 100);
+                            tpPrice = price * (1 + tpPercent / 100);
                         }
                         else
                         {
-                            tpPrice = _currentPrice * (1 - tpPercent / 100);
+                            tpPrice = price * (1 - tpPercent / 100);
                         }
 
                         try
                         {
-                            await _client.PlaceTakeProfitOrderAsync(_selectedSymbol, positionSide, tpPrice);
+                            await _client.PlaceTakeProfitOrderAsync(symbol, positionSide, tpPrice);
                             LogMessage($"🎯 Take Profit установлен: {tpPrice:F5} ({tpPercent}%)");
                         }
                         catch (Exception tpEx)

@@ -20,7 +20,7 @@ namespace BingXTrader
             Level = tracker.Level;
             
             var timeSpan = DateTime.UtcNow - tracker.StartTime;
-            WorkingTime = $"{timeSpan.Hours:D2}:{timeSpan.Minutes:D2}:{timeSpan.Seconds:D2}";
+            WorkingTime = $"{(int)timeSpan.TotalHours:D2}:{timeSpan.Minutes:D2}:{timeSpan.Seconds:D2}";
         }
     }
 }

@@ -560,6 +560,7 @@ namespace BingXTrader
             try
             {
                 var trackers = _smartTradingService.GetMartingaleTrackers();
+                var selectedSymbol = (ActiveTradingListView.SelectedItem as SmartMartingaleViewModel)?.Symbol;
 
                 ActiveMartingaleCycles.Clear();
 
@@ -567,6 +568,9 @@ namespace BingXTrader
                 {
                     ActiveMartingaleCycles.Add(new SmartMartingaleViewModel(tracker));
                 }
+
+                // Список пересоздан: восстанавливаем выбор пользователя
+                ActiveTradingListView.SelectedItem = ActiveMartingaleCycles.FirstOrDefault(c => c.Symbol == selectedSymbol);
 
                 if (NoActiveTradesTextBlock != null)
                 {
@@ -837,10 +841,12 @@ namespace BingXTrader
 
                 if (result == MessageBoxResult.Yes)
                 {
-                    ResetSettingsToDefault();
-                    ShowInfoMessage("Настройки сброшены", "Настройки восстановлены к значениям по умолчанию");
-                    LogToScanner("🔄 Настройки сканера сброшены к умолчаниям");
-                    LogToTrading("🔄 Настройки торговли сброшены к умолчаниям");
+                    if (ResetSettingsToDefault())
+                    {
+                        ShowInfoMessage("Настройки сброшены", "Настройки восстановлены к значениям по умолчанию");
+                        LogToScanner("🔄 Настройки сканера сброшены к умолчаниям");
+                        LogToTrading("🔄 Настройки торговли сброшены к умолчаниям");
+                    }
                 }
             }
             catch (Exception ex)
@@ -1170,7 +1176,7 @@ namespace BingXTrader
             };
         }
 
-        private void ResetSettingsToDefault()
+        private bool ResetSettingsToDefault()
         {
             try
             {
@@ -1205,11 +1211,12 @@ namespace BingXTrader
                     }
                 }
 
-                ApplySettingsFromUI();
+                return ApplySettingsFromUI();
             }
             catch (Exception ex)
             {
                 LogToTrading($"❌ Ошибка сброса настроек: {ex.Message}");
+                return false;
             }
         }
 
