@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Windows.Controls;
-using BingXTrader;
 
 namespace BingXTrader
 {
@@ -110,7 +108,7 @@ namespace BingXTrader
             }
             
             // Рассчитываем Supertrend для всех свечей
-            var supertrendData = CalculateImprovedSupertrend(candles, atrPeriod, (double)multiplier);
+            var supertrendData = CalculateSupertrend(candles, atrPeriod, (double)multiplier);
             
             if (supertrendData.Count < 3)
             {
@@ -161,7 +159,7 @@ namespace BingXTrader
             {
                 logAction?.Invoke($"[{timeframe}] ❌ Качество анализа: НИЗКОЕ ({candles.Count} свечей) - сигналы могут быть неточными");
             }
-            // КРИТИЧЕСКАЯ ПРОВЕРКА: Последняя свеча должна быть ЗАКРЫТА (УЛУЧШЕННАЯ ВЕРСИЯ С ПРИНУДИТЕЛЬНЫМ АНАЛИЗОМ)
+            // КРИТИЧЕСКАЯ ПРОВЕРКА: Последняя свеча должна быть ЗАКРЫТА (С ПРИНУДИТЕЛЬНЫМ АНАЛИЗОМ)
             // Если свеча не закрыта, выводим предварительную оценку и сигнал не формируем
             var currentTimeMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var candleIntervalMs = GetCandleIntervalMs(timeframe);
@@ -324,7 +322,7 @@ namespace BingXTrader
                 logAction?.Invoke($"⚠️ Качество данных: УДОВЛЕТВОРИТЕЛЬНОЕ ({candleCount} свечей ≥ {minForBasic})");
                 return (true, "Удовлетворительное", "Ограниченная точность, рекомендуется загрузить больше данных");
             }
-            else if (candleCount >= 50)
+            else if (candleCount >= MIN_CANDLES_FOR_BASIC_ANALYSIS)
             {
                 logAction?.Invoke($"❌ Качество данных: ПЛОХОЕ ({candleCount} свечей < {minForBasic})");
                 return (false, "Плохое", "Недостаточно данных для надежного анализа");
@@ -353,7 +351,7 @@ namespace BingXTrader
                 return;
             }
             
-            var supertrendData = CalculateImprovedSupertrend(candles, atrPeriod, (double)multiplier);
+            var supertrendData = CalculateSupertrend(candles, atrPeriod, (double)multiplier);
             
             if (supertrendData.Count < 3)
             {
@@ -497,11 +495,8 @@ namespace BingXTrader
         {
             var candleCloseTime = lastCandle.OpenTime + candleIntervalMs;
             
-            // Добавляем небольшую буферную зону для учета задержек сети
-            var bufferMs = SIGNAL_GENERATION_BUFFER_MS;
-            
-            // Свеча закрыта если текущее время больше чем время открытия + интервал + буфер
-            var isClosed = currentTimeMs >= (candleCloseTime + bufferMs);
+            // Свеча закрыта если текущее время больше чем время открытия + интервал + буфер (небольшая буферная зона для учета задержек сети)
+            var isClosed = currentTimeMs >= (candleCloseTime + SIGNAL_GENERATION_BUFFER_MS);
             
             // Дополнительная проверка: если до закрытия свечи осталось не более 3 секунд (или она уже закрылась),
             // считаем её закрытой для обработки сигнала
@@ -511,9 +506,9 @@ namespace BingXTrader
         }
         
         /// <summary>
-        /// Улучшенный расчет Supertrend
+        /// Расчет Supertrend
         /// </summary>
-        private static List<SupertrendData> CalculateImprovedSupertrend(List<Candle> candles, int atrPeriod, double multiplier)
+        private static List<SupertrendData> CalculateSupertrend(List<Candle> candles, int atrPeriod, double multiplier)
         {
             var result = new List<SupertrendData>();
             var count = candles.Count;
@@ -528,7 +523,7 @@ namespace BingXTrader
             }
             
             // Расчет ATR
-            var atrs = CalculateImprovedATR(candles, atrPeriod);
+            var atrs = CalculateATR(candles, atrPeriod);
             
             // Расчет Supertrend
             var upperBand = new List<double>();
@@ -612,9 +607,9 @@ namespace BingXTrader
         }
 
         /// <summary>
-        /// Улучшенный расчет ATR
+        /// Расчет ATR
         /// </summary>
-        private static List<double> CalculateImprovedATR(List<Candle> candles, int period)
+        private static List<double> CalculateATR(List<Candle> candles, int period)
         {
             var count = candles.Count;
             var tr = new List<double>();
