@@ -1436,16 +1436,16 @@ namespace BingXTrader
                 {
                     LogMessage($"✅ Условия для создания TP ордера выполнены");
                     
-                    var newStopLossPrice = isLong 
+                    var newTakeProfitPrice = isLong 
                         ? newAveragePrice * (1 + takeProfitPercent.Value / 100)
                         : newAveragePrice * (1 - takeProfitPercent.Value / 100);
                     
-                    LogMessage($"📈 Создание нового TP ордера по цене {newStopLossPrice:F5} (средняя: {newAveragePrice:F5}, процент: {takeProfitPercent.Value}%)");
+                    LogMessage($"📈 Создание нового TP ордера по цене {newTakeProfitPrice:F5} (средняя: {newAveragePrice:F5}, процент: {takeProfitPercent.Value}%)");
                     
                     LogMessage($"🔍 Вызываем PlaceTakeProfitOrderAsync...");
                     try
                     {
-                        var tpResult = await PlaceTakeProfitOrderAsync(symbol, positionSide, newStopLossPrice);
+                        var tpResult = await PlaceTakeProfitOrderAsync(symbol, positionSide, newTakeProfitPrice);
                         LogMessage($"📤 PlaceTakeProfitOrderAsync завершен, результат: {tpResult}");
                         
                         // Подробная проверка результата создания TP
@@ -1461,7 +1461,7 @@ namespace BingXTrader
                             {
                                 newOrdersCreated++;
                                 string orderId = tpJson["data"]?["order"]?["orderId"]?.ToString() ?? "N/A";
-                                LogMessage($"✅ TP ордер создан успешно: ID {orderId}, цена {newStopLossPrice:F5}");
+                                LogMessage($"✅ TP ордер создан успешно: ID {orderId}, цена {newTakeProfitPrice:F5}");
                             }
                             else
                             {
