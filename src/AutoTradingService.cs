@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Collections.Generic; // Добавляем для работы с Dictionary
+using System.Collections.Generic;
 
 namespace BingXTrader
 {
@@ -30,7 +30,7 @@ namespace BingXTrader
         public bool IsAutoTradingEnabled { get; private set; } = false;
 
         /// <summary>
-        /// ОБНОВЛЕННОЕ ОТСЛЕЖИВАНИЕ МАРТИНГЕЙЛА: Теперь с корректной синхронизацией ордеров
+        /// Отслеживание цикла мартингейла по паре с синхронизацией ордеров
         /// </summary>
         public class MartingaleTracker
         {
@@ -65,7 +65,7 @@ namespace BingXTrader
             // Инициализируем коллекцию настроек
             TradePairSettings = new ObservableCollection<TradePairSettings>();
 
-            // Тайдер для регулярного выполнения стратегий (каждую минуту)
+            // Таймер для регулярного выполнения стратегий (каждую минуту)
             _tradingTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromMinutes(1)
@@ -182,7 +182,7 @@ namespace BingXTrader
         }
 
         /// <summary>
-        /// ОБНОВЛЕННАЯ ОБРАБОТКА СТРАТЕГИЙ: Теперь с проверкой состояния мартингейла и полной синхронизацией ордеров
+        /// Обработка стратегий с проверкой состояния мартингейла и полной синхронизацией ордеров
         /// </summary>
         private async Task ProcessTradingStrategies()
         {
@@ -254,7 +254,7 @@ namespace BingXTrader
         }
 
         /// <summary>
-        /// ОБНОВЛЕННАЯ ОБРАБОТКА СТРАТЕГИИ: Проверяет мартингейл и полную синхронизацию ордеров в реальном времени
+        /// Обработка стратегии пары: проверяет мартингейл и полную синхронизацию ордеров в реальном времени
         /// </summary>
         private async Task ProcessPairStrategy(TradePairSettings pairSettings)
         {
@@ -263,7 +263,7 @@ namespace BingXTrader
                 if (!CheckSecurityBlock($"Анализ стратегии для {pairSettings.Symbol}"))
                     return;
 
-                // НОВАЯ ЛОГИКА: Проверяем активный мартингейл
+                // Проверяем активный мартингейл
                 if (_martingaleTrackers.ContainsKey(pairSettings.Symbol))
                 {
                     LogMessage($"🔄 Обработка активного мартингейла для {pairSettings.Symbol}");
@@ -296,7 +296,7 @@ namespace BingXTrader
                 if (candles.Count < 500)
                 {
                     LogMessage($"⚠️ ПРЕДУПРЕЖДЕНИЕ: Получено только {candles.Count} свечей из {requiredBars} запрошенных");
-                    LogMessage($"📊 Минимум для стабильного Supertrend: {500} свечей");
+                    LogMessage($"📊 Минимум для стабильного Supertrend: 500 свечей");
                     if (candles.Count < Math.Min(100, pairSettings.AtrPeriod * 3))
                     {
                         LogMessage($"❌ Критически мало данных для {pairSettings.Symbol} - пропускаем анализ");
@@ -312,7 +312,7 @@ namespace BingXTrader
                     LogMessage($"✅ Достаточно данных для качественного анализа {pairSettings.Symbol} ({candles.Count} свечей)");
                 }
 
-                // НОВОЕ: Получаем текущую цену для анализа пробоев
+                // Получаем текущую цену для анализа пробоев
                 decimal currentPrice = await _client.GetLastPriceAsync(pairSettings.Symbol);
 
                 // Выполняем анализ с учетом текущей цены
@@ -348,7 +348,7 @@ namespace BingXTrader
         }
 
         /// <summary>
-        /// НОВЫЙ МЕТОД: Запускает цикл мартингейла с usdtSize и установкой SL/TP в кросс-марже
+        /// Запускает цикл мартингейла с usdtSize и установкой SL/TP в кросс-марже
         /// </summary>
         private async Task StartMartingaleCycle(TradePairSettings pairSettings, TradingSignal signal, decimal currentPrice)
         {
@@ -515,8 +515,8 @@ namespace BingXTrader
                 // Триггер активируется при достижении цены Stop Loss
                 decimal triggerPrice = tracker.CurrentStopLossPrice;
 
-                // НОВОЕ: Проверяем достижимость максимального уровня мартингейла
-                decimal nextLevel = tracker.Level + 1;
+                // Проверяем достижимость максимального уровня мартингейла
+                int nextLevel = tracker.Level + 1;
                 if (nextLevel >= pairSettings.MaxMartingaleLevels)
                 {
                     LogMessage($"🔚 ДОСТИГНУТ МАКСИМАЛЬНЫЙ УРОВЕНЬ: Триггер НЕ создается");
@@ -545,7 +545,7 @@ namespace BingXTrader
                 LogMessage($"   - Размер триггера: {triggerSize:F2} USDT");
                 LogMessage($"   - Для уровня: {nextLevel}");
 
-                // НОВОЕ: Логируем выбор TakeProfit
+                // Логируем выбор TakeProfit
                 if (pairSettings.UseSecondTakeProfit)
                 {
                     LogMessage($"   - 🎯 ВТОРОЙ TAKE PROFIT: {triggerTakeProfit:F2}% (для триггерных ордеров)");
@@ -608,7 +608,7 @@ namespace BingXTrader
         }
 
         /// <summary>
-        /// НОВЫЙ МЕТОД: Отменяет все триггерные ордера для указанного символа
+        /// Отменяет все триггерные ордера для указанного символа
         /// </summary>
         private async Task CancelTriggerOrdersForSymbol(string symbol)
         {
@@ -659,7 +659,7 @@ namespace BingXTrader
         }
 
         /// <summary>
-        /// НОВЫЙ МЕТОД: Обрабатывает цикл мартингейла и триггерные ордера
+        /// Обрабатывает цикл мартингейла и триггерные ордера
         /// </summary>
         private async Task ProcessMartingaleCycle(TradePairSettings pairSettings)
         {
@@ -777,7 +777,7 @@ namespace BingXTrader
         }
 
         /// <summary>
-        /// НОВЫЙ МЕТОД: Обрабатывает закрытие позиции и определяет действия
+        /// Обрабатывает закрытие позиции и определяет действия
         /// </summary>
         private async Task HandlePositionClosed(TradePairSettings pairSettings, MartingaleTracker tracker)
         {
