@@ -679,12 +679,11 @@ namespace BingXTrader
             try
             {
                 if (!CheckSecurityBlock("Принудительное обновление индикаторов")) return;
-                var autoTradingService = _autoTradingService;
                 var processMethod = typeof(AutoTradingService).GetMethod("ProcessTradingStrategies", 
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (processMethod != null)
                 {
-                    var task = processMethod.Invoke(autoTradingService, null) as Task;
+                    var task = processMethod.Invoke(_autoTradingService, null) as Task;
                     if (task != null)
                     {
                         await task;
