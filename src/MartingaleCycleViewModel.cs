@@ -5,41 +5,41 @@ namespace BingXTrader
     using System.Runtime.CompilerServices;
     public class MartingaleCycleViewModel : INotifyPropertyChanged
     {
-        // <summary>
-        // Symbol - Example: BTC-USDT
-        // </summary>
+        /// <summary>
+        /// Symbol - Example: BTC-USDT
+        /// </summary>
         public string Symbol { get; set; }
-        // <summary>
-        // CurrentSide - Long or Short
-        // </summary>
+        /// <summary>
+        /// CurrentSide - BUY or SELL
+        /// </summary>
         public string CurrentSide { get; set; }
-        // <summary>
-        // InitialPrice - Price of the first order in this cycle
-        // </summary>
+        /// <summary>
+        /// InitialPrice - Price of the first order in this cycle
+        /// </summary>
         public decimal InitialPrice { get; set; }
-        // <summary>
-        // CurrentStopLossPrice - Current stop loss price
-        // </summary>
+        /// <summary>
+        /// CurrentStopLossPrice - Current stop loss price
+        /// </summary>
         public decimal CurrentStopLossPrice { get; set; }
-        // <summary>
-        // Level - Level of the order in the cycle
-        // </summary>
+        /// <summary>
+        /// Level - Level of the order in the cycle
+        /// </summary>
         public int Level { get; set; }
-        // <summary>
-        // WorkingTime - Total working time in the format "HH:MM:SS" calculated from StartTime
-        // </summary>
+        /// <summary>
+        /// WorkingTime - Total working time in the format "HH:MM:SS" calculated from StartTime
+        /// </summary>
         public string WorkingTime { get; set; }
-        // <summary>
-        // ActiveOrdersCount - Number of active orders
-        // </summary>
+        /// <summary>
+        /// ActiveOrdersCount - Number of active orders
+        /// </summary>
         public int ActiveOrdersCount { get; set; }
-        // <summary>
-        // PropertyChanged event for notifying changes in properties
-        // </summary>
+        /// <summary>
+        /// PropertyChanged event for notifying changes in properties
+        /// </summary>
         public event PropertyChangedEventHandler PropertyChanged;
-        // <summary>
-        // Constructor that initializes the ViewModel from an AutoTradingService.MartingaleTracker instance
-        // </summary>
+        /// <summary>
+        /// Constructor that initializes the ViewModel from an AutoTradingService.MartingaleTracker instance
+        /// </summary>
         public MartingaleCycleViewModel(AutoTradingService.MartingaleTracker tracker)
         {
             this.Symbol = tracker.Symbol;
