@@ -1,4 +1,3 @@
-using BingXTrader;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
