@@ -178,12 +178,12 @@ namespace BingXTrader
                 // Останавливаем смарт торговлю
                 if (_smartTradingTab != null)
                 {
-                    var _smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
+                    var smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
                         System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(_smartTradingTab) as UniversalAutoTradingService;
 
-                    if (_smartTradingService?.IsEnabled == true)
+                    if (smartTradingService?.IsEnabled == true)
                     {
-                        _smartTradingService.StopSmartTrading();
+                        smartTradingService.StopSmartTrading();
                         LogMessage("🛑 Умная торговля экстренно остановлена по требованию системы безопасности");
                     }
                 }
@@ -993,17 +993,17 @@ namespace BingXTrader
                 // Останавливаем смарт торговлю
                 if (_smartTradingTab != null)
                 {
-                    var _smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
+                    var smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
                         System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(_smartTradingTab) as UniversalAutoTradingService;
 
-                    if (_smartTradingService?.IsEnabled == true)
+                    if (smartTradingService?.IsEnabled == true)
                     {
-                        _smartTradingService.StopSmartTrading();
+                        smartTradingService.StopSmartTrading();
                         LogMessage("🛑 Умная торговля остановлена");
                     }
                 }
 
-                // Stop auto-update timer
+                // Останавливаем автообновление
                 _autoUpdateTimer?.Stop();
                 LogMessage("🛑 Автообновление остановлено");
             }
@@ -1160,10 +1160,10 @@ namespace BingXTrader
                 // Проверяем смарт торговлю
                 if (_smartTradingTab != null)
                 {
-                    var _smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
+                    var smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
                         System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(_smartTradingTab) as UniversalAutoTradingService;
 
-                    if (_smartTradingService?.IsEnabled == true)
+                    if (smartTradingService?.IsEnabled == true)
                     {
                         activeSystems.Add("🧠 Умная");
                     }
@@ -1313,11 +1313,11 @@ namespace BingXTrader
 
                     if (_smartTradingTab != null)
                     {
-                        var _smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
+                        var smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
                             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(_smartTradingTab) as UniversalAutoTradingService;
-                        if (_smartTradingService != null)
+                        if (smartTradingService != null)
                         {
-                            smartMartingales = _smartTradingService.GetMartingaleTrackers().Count;
+                            smartMartingales = smartTradingService.GetMartingaleTrackers().Count;
                         }
                     }
 
@@ -1670,12 +1670,12 @@ namespace BingXTrader
                 // Останавливаем умную торговлю
                 if (_smartTradingTab != null)
                 {
-                    var _smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
+                    var smartTradingService = typeof(SmartTradingTab).GetField("_smartTradingService",
                         System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(_smartTradingTab) as UniversalAutoTradingService;
 
-                    if (_smartTradingService?.IsEnabled == true)
+                    if (smartTradingService?.IsEnabled == true)
                     {
-                        _smartTradingService.StopSmartTrading();
+                        smartTradingService.StopSmartTrading();
                     }
                     LogMessage("💾 Умная торговля остановлена");
                 }
