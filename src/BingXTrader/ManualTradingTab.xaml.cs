@@ -385,7 +385,7 @@ namespace BingXTrader
 
         private async void CloseSelectedPositionButton_Click(object sender, RoutedEventArgs e)
         {
-            if (PositionsDataGrid.SelectedItem is BingXTrader.Position position)
+            if (PositionsDataGrid.SelectedItem is Position position)
             {
                 await ClosePosition(position);
             }
@@ -397,7 +397,7 @@ namespace BingXTrader
 
         private async void CloseAllPositionsButton_Click(object sender, RoutedEventArgs e)
         {
-            var positions = PositionsDataGrid.ItemsSource as List<BingXTrader.Position>;
+            var positions = PositionsDataGrid.ItemsSource as List<Position>;
             if (positions == null || !positions.Any())
             {
                 ShowInfo("Нет открытых позиций для закрытия");
