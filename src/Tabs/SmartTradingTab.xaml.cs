@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using BingXTrader;
-using Label = System.Windows.Controls.Label;
 using TextBox = System.Windows.Controls.TextBox;
 
 namespace BingXTrader
@@ -651,12 +649,11 @@ namespace BingXTrader
             try
             {
                 var isActive = _smartTradingService.IsEnabled;
-                var securityBlocked = _isSecurityBlocked;
 
                 if (StartSmartTradingButton != null)
                 {
-                    StartSmartTradingButton.IsEnabled = !isActive && !securityBlocked;
-                    if (securityBlocked)
+                    StartSmartTradingButton.IsEnabled = !isActive && !_isSecurityBlocked;
+                    if (_isSecurityBlocked)
                     {
                         StartSmartTradingButton.Content = "🚨 ЗАБЛОКИРОВАНО СИСТЕМОЙ БЕЗОПАСНОСТИ";
                     }
@@ -668,7 +665,7 @@ namespace BingXTrader
 
                 if (StopSmartTradingButton != null)
                 {
-                    StopSmartTradingButton.IsEnabled = isActive && !securityBlocked;
+                    StopSmartTradingButton.IsEnabled = isActive && !_isSecurityBlocked;
                 }
 
                 var controlsToUpdate = new Control[]
@@ -681,14 +678,14 @@ namespace BingXTrader
                 {
                     if (control != null)
                     {
-                        control.IsEnabled = !isActive && !securityBlocked;
+                        control.IsEnabled = !isActive && !_isSecurityBlocked;
                     }
                 }
 
                 if (ManualScanButton != null)
                 {
-                    ManualScanButton.IsEnabled = !securityBlocked;
-                    if (securityBlocked)
+                    ManualScanButton.IsEnabled = !_isSecurityBlocked;
+                    if (_isSecurityBlocked)
                     {
                         ManualScanButton.Content = "🚨 ЗАБЛОКИРОВАНО";
                         ManualScanButton.Background = new SolidColorBrush(Colors.Red);
@@ -702,7 +699,7 @@ namespace BingXTrader
 
                 if (CloseAndBlockPairButton != null)
                 {
-                    CloseAndBlockPairButton.IsEnabled = !securityBlocked;
+                    CloseAndBlockPairButton.IsEnabled = !_isSecurityBlocked;
                 }
             }
             catch (Exception ex)
